@@ -43,7 +43,7 @@ internal class CommonProcessBehaviour : IProcessBehaviour
     public StartProcessResult Restart(ProcessDescriptor pd)
     {
         var result = this.Stop(pd);
-        if (result.Error == StartProcessError.Success && string.IsNullOrEmpty(result.ErrorText))
+        if (result.Error == StartProcessError.None && string.IsNullOrEmpty(result.ErrorText))
             return this.Start(result?.ProcessDescriptor);
         return result;
     }
@@ -275,7 +275,7 @@ internal class CommonProcessBehaviour : IProcessBehaviour
         }
     }
 
-    private static string GetLocalIPAddress()
+    internal static string GetLocalIPAddress()
     {
         var host = Dns.GetHostEntry(Dns.GetHostName());
         foreach (var ip in host.AddressList)

@@ -10,7 +10,6 @@ using Agent.Modules.SoftwareInfo;
 using Agent.Modules.Settings;
 using HTTPProtocol.Models;
 using HTTPProtocol.Models.Settings;
-using HTTPProtorol.Models.Settings;
 using Microsoft.AspNetCore.Mvc;
 using Serilog;
 
@@ -98,7 +97,7 @@ public class DefaultController : ControllerBase
             var path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             var company = "Talmetia";
             var project = "Game";
-            File.Delete(Path.Combine(path, company, project, "Calibrate.json"));
+            System.IO.File.Delete(Path.Combine(path, company, project, "Calibrate.json"));
             return true;
         }
         catch (Exception e)
@@ -117,7 +116,7 @@ public class DefaultController : ControllerBase
             var path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             var company = "Talmetia";
             var project = "Game";
-            File.Delete(Path.Combine(path, company, project, "HubSkin.json"));
+            System.IO.File.Delete(Path.Combine(path, company, project, "HubSkin.json"));
             return true;
         }
         catch (Exception e)

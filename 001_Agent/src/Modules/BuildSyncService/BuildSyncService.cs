@@ -7,7 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Agent.Modules.SoftwareInfo;
 using Agent.Modules.Settings;
-using HTTPProtorol.Models;
+using HTTPProtocol.Models;
 using Serilog;
 
 namespace Agent.Modules.BuildSyncService;

@@ -13,7 +13,6 @@ using Valve.VR;
 using Valve.VR.Extensions;
 using Valve.VR.Model;
 using HmdMatrix34 = HTTPProtocol.Models.SteamVR.HmdMatrix34;
-using HTTPProtocol.Controllers;
 using TrackingDevicesController;
 using Const = Valve.VR.Properties.Const;
 
@@ -103,10 +102,10 @@ public class SteamVRService
 			Args = ""
 		};
 
-		var result = _processesService.StartProcess(processDescriptor, setAffinity: false);
+		var result = _processesService.StartProcess(processDescriptor, startWatcher: false);
 		
 		// The descriptor is recorded only when the start succeeds.
-		if(_agentInfoService.CurrentOpenVrInfo is not null && result.Error == StartProcessError.NONE)
+		if(_agentInfoService.CurrentOpenVrInfo is not null && result.Error == StartProcessError.None)
 		{
 			_agentInfoService.CurrentOpenVrInfo.SteamVrProcess = result.ProcessDescriptor;
 		}

@@ -73,7 +73,7 @@ public  class VirtualDesktopProcessInfo
 			Args = ""
 		};
 
-		var result = _processesService.StartProcess(processDescriptor, setAffinity: false);
+		var result = _processesService.StartProcess(processDescriptor, startWatcher: false);
 		return result;
 	}
 

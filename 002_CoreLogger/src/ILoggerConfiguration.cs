@@ -1,0 +1,9 @@
+namespace Core.Logger
+{
+    /// <summary>
+    /// Конфигурация логгера
+    /// </summary>
+    public interface ILoggerConfiguration
+    {
+    }
+}
