@@ -16,7 +16,7 @@ namespace Agent.Tests;
 /// </summary>
 public class AgentFixture : IDisposable
 {
-    public const int VncPort = 15900, ProxyPermanent = 15901, ProxyTemporary = 15902;
+    public readonly int VncPort = FreePort(), ProxyPermanent = FreePort(), ProxyTemporary = FreePort();
     public readonly string Root = Directory.CreateTempSubdirectory("agent-tests").FullName;
     public readonly HttpListener Server = new();
     public readonly List<string> Requests = new();
