@@ -26,7 +26,7 @@ public class AgentFixture : IDisposable
 
     public AgentFixture()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "appdata"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "appdata")).FullName);
         Directory.CreateDirectory(Path.Combine(Root, "config"));
         var settings = JObject.Parse(File.ReadAllText(Path.Combine(SourceRoot, "001_Agent", "Config", "AgentSettings.json")));
         settings["AmsCallbackUrl"] = $"http://127.0.0.1:{ServerPort}/ams";

@@ -1,0 +1,110 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
+using Agent.Models;
+using Agent.Modules;
+using Agent.Modules.Settings;
+using Xunit;
+
+namespace Agent.Tests;
+
+[Collection("Agent")]
+public class ProcessTests(AgentFixture agent) : IDisposable
+{
+    private ProcessesService Processes => agent.Service<ProcessesService>();
+
+    private ProcessDescriptor Descriptor(string name, bool session = false) => new()
+    {
+        Name = name, Path = AgentFixture.MakeExecutable(Path.Combine(agent.Root, "bin", name)), Args = "", IsSessionInstance = session
+    };
+
+    private static bool Alive(int pid) => AgentFixture.Pids("").Contains(pid) && !File.ReadAllText($"/proc/{pid}/stat").Contains(") Z");
+
+    [Fact]
+    public async Task BhapticsPlayerStartsShowsInAgentinfoAndStops()
+    {
+        AgentFixture.MakeExecutable(Path.Combine(agent.Root, "appdata\\bHapticsPlayer", "BhapticsPlayer.exe"));
+        var started = await agent.Client.GetFromJsonAsync<StartProcessResult>("Bhapticsplayer/Start");
+        Assert.True(Alive(started!.ProcessDescriptor.PID));
+        await EchoTests.Until(() => EchoTests.AgentInfo(agent).Result.BhapticsPlayerProcess?.PID == started.ProcessDescriptor.PID);
+
+        await agent.Client.GetAsync("Bhapticsplayer/Stop");
+        await EchoTests.Until(() => !Alive(started.ProcessDescriptor.PID));
+        await EchoTests.Until(() => EchoTests.AgentInfo(agent).Result.BhapticsPlayerProcess == null);
+    }
+
+    [Fact]
+    public async Task AlvrStartAnswersTheLauncherErrorAndStopAnswers()
+    {
+        var result = await agent.Client.GetFromJsonAsync<StartProcessResult>("Alvr/Start");
+        Assert.Equal(StartProcessError.UnhandledError, result!.Error);
+        Assert.Contains("ALVR Launcher.exe", result.ErrorText);
+        Assert.True((await agent.Client.GetAsync("Alvr/Stop")).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public void StartStopAndRestartKeepTheRegistryAndEndChildren()
+    {
+        var pd = Descriptor("worker");
+        var child = AgentFixture.MakeExecutable(Path.Combine(agent.Root, "bin", "child"));
+        pd.Path = Path.Combine(agent.Root, "bin", "parent.sh");
+        File.WriteAllText(pd.Path, $"#!/bin/sh\n{child} &\nwait\n");
+        File.SetUnixFileMode(pd.Path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        var started = Processes.StartProcess(pd);
+        Assert.Equal(StartProcessError.None, started.Error);
+        Assert.True(started.ProcessDescriptor.IsRun);
+        Assert.Same(pd, Processes.ByGUID(pd.GUID));
+        Assert.Contains("\"worker\"", File.ReadAllText(Path.Combine(agent.Root, "config", "LastProcessResultworker.json")));
+
+        var (guid, pid) = (pd.GUID, pd.PID);
+        EchoTests.Until(() => AgentFixture.Pids(child).Count == 1).Wait();
+        var restarted = Processes.RestartProcess(pd);
+        Assert.Equal(guid, restarted.ProcessDescriptor.GUID);
+        Assert.NotEqual(pid, restarted.ProcessDescriptor.PID);
+        EchoTests.Until(() => !Alive(pid)).Wait();
+
+        var childPid = EchoTests.Until(() => AgentFixture.Pids(child).Count == 1).ContinueWith(_ => AgentFixture.Pids(child)[0]).Result;
+        Processes.StopProcess(pd);
+        EchoTests.Until(() => !Alive(pd.PID) && !Alive(childPid)).Wait();
+        Assert.False(Processes.Processes.ContainsKey(guid));
+    }
+
+    [Fact]
+    public async Task OnlyOneSessionInstanceRunsAndTheWatcherMarksItStopped()
+    {
+        var first = Processes.StartProcess(Descriptor("session", true)).ProcessDescriptor;
+        var second = Processes.StartProcess(Descriptor("session", true));
+        Assert.Equal(StartProcessError.UnhandledError, second.Error);
+        Assert.Same(first, second.ProcessDescriptor);
+        Assert.Contains(first.GUID, (await EchoTests.AgentInfo(agent)).GameProcesses.Select(p => p.GUID));
+
+        await Task.Delay(1500);
+        Process.GetProcessById(first.PID).Kill();
+        await EchoTests.Until(() => !Processes.ByGUID(first.GUID).IsRun);
+
+        var third = Processes.StartProcess(Descriptor("session", true));
+        Assert.Equal(StartProcessError.None, third.Error);
+        Assert.False(Processes.Processes.ContainsKey(first.GUID));
+        Processes.StopProcess(third.ProcessDescriptor);
+    }
+
+    [Fact]
+    public void RegistryRestoresSavedDescriptorsOfLiveProcessesOnly()
+    {
+        var live = Processes.StartProcess(Descriptor("restored"), false).ProcessDescriptor;
+        var dead = Processes.StartProcess(Descriptor("gone"), false).ProcessDescriptor;
+        Process.GetProcessById(dead.PID).Kill();
+        Process.GetProcessById(dead.PID).WaitForExit();
+
+        var registry = new ProcessRegistry(agent.Service<SettingsService>());
+        Assert.Equal(live.PID, registry.ByGUID(live.GUID).PID);
+        Assert.Null(registry.ByGUID(dead.GUID).Name);
+        Processes.StopProcess(live);
+    }
+
+    public void Dispose()
+    {
+        foreach (var pid in AgentFixture.Pids(Path.Combine(agent.Root, "bin")))
+            Process.GetProcessById(pid).Kill();
+    }
+}
