@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using Agent.Models;
 using Agent.Modules.bHaptics;
 using Agent.Modules.Settings;
@@ -13,6 +14,7 @@ namespace Agent.Modules.SoftwareInfo;
 /// </summary>
 public class SoftwareInfoService
 {
+    private const string ManifestName = "manifest.json";
     private readonly SettingsService _settingsService;
     private readonly ProcessesService _processesService;
 
@@ -41,15 +43,47 @@ public class SoftwareInfoService
 
     public string GetIpAddress() => CommonProcessBehaviour.GetLocalIPAddress();
 
-    public string PathToTrackingIni(string app, string build) => throw new NotImplementedException();
+    /// <summary>The build's folder under BuildsPath, where its Tracking.ini and manifest live.</summary>
+    public string PathToTrackingIni(string app, string build) =>
+        Path.Combine(_settingsService.Settings.Item().BuildsPath, app, build);
 
-    public string GetTrackingIniMD5(string app, string build) => throw new NotImplementedException();
+    public string GetTrackingIniMD5(string app, string build)
+    {
+        var file = Path.Combine(PathToTrackingIni(app, build), "Tracking.ini");
+        if (!File.Exists(file))
+            return null;
+        using var stream = File.OpenRead(file);
+        return Convert.ToHexString(MD5.HashData(stream));
+    }
 
-    public List<string> GetGameManifestList() => throw new NotImplementedException();
+    /// <summary>"app/build" of each installed build that holds a manifest.</summary>
+    public List<string> GetGameManifestList() =>
+        (from app in Directory.GetDirectories(_settingsService.Settings.Item().BuildsPath)
+            from build in Directory.GetDirectories(app)
+            where File.Exists(Path.Combine(build, ManifestName))
+            select Path.GetFileName(app) + "/" + Path.GetFileName(build)).ToList();
 
-    public string GetGameManifest(string path, string version) => throw new NotImplementedException();
+    public string GetGameManifest(string path, string version)
+    {
+        var file = Path.Combine(PathToTrackingIni(path, version), ManifestName);
+        return File.Exists(file) ? File.ReadAllText(file) : null;
+    }
 
-    public void BackupManifest(string path) => throw new NotImplementedException();
+    /// <summary>Copies the manifest of a listed "app/build" to manifest.json.bak beside it.</summary>
+    public void BackupManifest(string path)
+    {
+        var file = Path.Combine(_settingsService.Settings.Item().BuildsPath, path, ManifestName);
+        if (File.Exists(file))
+            File.Copy(file, file + ".bak", true);
+    }
 
-    public bool UploadManifest(ManifestInfo manifestInfo) => throw new NotImplementedException();
+    /// <summary>Writes the manifest of an installed build; false if that build is not installed.</summary>
+    public bool UploadManifest(ManifestInfo manifestInfo)
+    {
+        var folder = PathToTrackingIni(manifestInfo.Path, manifestInfo.Version);
+        if (!Directory.Exists(folder))
+            return false;
+        File.WriteAllText(Path.Combine(folder, ManifestName), manifestInfo.Manifest);
+        return true;
+    }
 }
