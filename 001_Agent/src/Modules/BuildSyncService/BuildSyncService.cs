@@ -51,8 +51,6 @@ public class BuildSyncService
 
     public async Task<string> Download(string ip, string url, string filename, int port, string gameType, string hash)
     {
-        _source = new CancellationTokenSource();
-        _token = _source.Token;
         var address = string.Format($"http://{ip}:{port}/{url}/{filename}");
         if (!Directory.Exists(_downPath))
         {
@@ -73,6 +71,8 @@ public class BuildSyncService
 
             _lastFilename = filename;
             _isLoading = true;
+            _source = new CancellationTokenSource();
+            _token = _source.Token;
 
             log.Information($"Downloading {address} to {pathToDown}");
             using (var client = new HttpClientDownloader(address, pathToDown))
@@ -209,7 +209,7 @@ public class BuildSyncService
     public async Task DownloadFile(string url, string pathToLoad, string fileName)
     {
         string filePath = Path.Combine(pathToLoad, fileName);
-        var task = _myWebClient.DownloadFileTaskAsync(url, filePath);
+        await _myWebClient.DownloadFileTaskAsync(url, filePath);
     }
 
     public async Task DownloadTrackingIni(string ip, string port, string path, string build)
