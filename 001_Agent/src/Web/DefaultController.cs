@@ -144,7 +144,7 @@ public class DefaultController : ControllerBase
     [Route("Downloadtrackingini/{ip}/{port}/{path}/{build}")]
     public void DownloadTrackingIni(string ip, string port, string path, string build)
     {
-        _buildSyncService.DownloadTrackingIni(ip, port, path, build);
+        _buildSyncService.DownloadTrackingIni(ip, port, path, build).Wait();
     }
 
     private static Dictionary<string, List<string>> GetInstalledVersions(string rootFolder)
