@@ -18,6 +18,8 @@ public static class OpenVrPathHelper
 
     public static string GetLighthouseDbPath() => Path.Combine(FirstFolder("config"), "lighthouse", "lighthousedb.json");
 
+    public static string GetChaperoneInfoPath() => Path.Combine(FirstFolder("config"), "chaperone_info.vrchap");
+
     public static string GetLighthouseToolPath() =>
         Path.Combine(FirstFolder("runtime"), "tools", "lighthouse", "bin", "win64", "lighthouse_console.exe");
 }
