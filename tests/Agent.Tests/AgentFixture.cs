@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Http.Json;
 using System.Reflection;
 using Agent.Modules.VNC;
+using HTTPProtocol.Models;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
@@ -64,6 +66,17 @@ public class AgentFixture : IDisposable
     }
 
     public T Service<T>() where T : notnull => Factory.Services.GetRequiredService<T>();
+
+    public async Task<AgentInfo> AgentInfo() =>
+        await (await Client.PostAsJsonAsync("Echo/Agentinfo", new { })).Content.ReadFromJsonAsync<AgentInfo>();
+
+    /// <summary>Waits for the condition, polling every 100 ms, and fails if it never holds.</summary>
+    public static async Task Until(Func<bool> done, int seconds = 5)
+    {
+        for (var i = 0; i < seconds * 10 && !done(); i++)
+            await Task.Delay(100);
+        Assert.True(done());
+    }
 
     /// <summary>Serves Root/www: each request is recorded, a missing file answers 404.</summary>
     private async Task Serve()

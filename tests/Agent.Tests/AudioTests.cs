@@ -11,8 +11,8 @@ public class AudioTests(AgentFixture agent)
 {
     private async Task<MediaInfo> Media()
     {
-        await EchoTests.Until(() => agent.Service<AgentInfoService>().CurrentMediaInfo != null);
-        return (await EchoTests.AgentInfo(agent)).MediaInfo;
+        await AgentFixture.Until(() => agent.Service<AgentInfoService>().CurrentMediaInfo != null);
+        return (await agent.AgentInfo()).MediaInfo;
     }
 
     private async Task<bool> Update(string route, AudioDeviceInfo device) =>

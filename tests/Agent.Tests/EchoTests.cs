@@ -1,10 +1,7 @@
 using System.Net;
-using System.Net.Http.Json;
 using Agent.Modules;
-using Agent.Modules.Settings;
 using Agent.Modules.SteamVR;
 using Agent.Modules.VirtualDesktop;
-using HTTPProtocol.Models;
 using Xunit;
 
 namespace Agent.Tests;
@@ -12,24 +9,14 @@ namespace Agent.Tests;
 [Collection("Agent")]
 public class EchoTests(AgentFixture agent)
 {
-    public static async Task Until(Func<bool> done, int seconds = 5)
-    {
-        for (var i = 0; i < seconds * 10 && !done(); i++)
-            await Task.Delay(100);
-        Assert.True(done());
-    }
-
-    public static Task<AgentInfo> AgentInfo(AgentFixture agent) =>
-        agent.Client.PostAsJsonAsync("Echo/Agentinfo", new { }).Result.Content.ReadFromJsonAsync<AgentInfo>();
-
     [Fact]
     public async Task StartJoinsTheServices()
     {
-        await Until(() => { lock (agent.Requests) return agent.Requests.Contains("/ams"); });
+        await AgentFixture.Until(() => { lock (agent.Requests) return agent.Requests.Contains("/ams"); });
         Assert.NotNull(agent.Service<SteamVRProcessInfo>().Watcher);
         Assert.NotNull(agent.Service<ProcessesService>().DefaultBehavior);
         Assert.NotNull(VirtualDesktopProcessInfo.Instance);
-        await Until(() => agent.Service<AgentInfoService>().CurrentMediaInfo != null);
+        await AgentFixture.Until(() => agent.Service<AgentInfoService>().CurrentMediaInfo != null);
     }
 
     [Fact]
@@ -43,8 +30,8 @@ public class EchoTests(AgentFixture agent)
     public async Task AgentinfoReportsBuildsMediaAndProcesses()
     {
         Directory.CreateDirectory(Path.Combine(agent.Root, "builds", "Arena", "1.2"));
-        await Until(() => agent.Service<AgentInfoService>().CurrentMediaInfo != null);
-        var info = await AgentInfo(agent);
+        await AgentFixture.Until(() => agent.Service<AgentInfoService>().CurrentMediaInfo != null);
+        var info = await agent.AgentInfo();
         Assert.Equal(new[] { "1.2" }, info.InstalledVersions["Arena"]);
         Assert.Equal(2, info.MediaInfo.PlaybackDevices.Count);
         Assert.True(info.MediaInfo.CurrentCaptureDevice.IsDefaultDevice);
@@ -75,10 +62,10 @@ public class EchoTests(AgentFixture agent)
     public async Task BothProxiesRunAndComeBackWhenOneExits()
     {
         List<int> Proxy(int port) => AgentFixture.Pids($"{port} 127.0.0.1:{agent.VncPort}");
-        await Until(() => Proxy(agent.ProxyPermanent).Count == 1 && Proxy(agent.ProxyTemporary).Count == 1);
+        await AgentFixture.Until(() => Proxy(agent.ProxyPermanent).Count == 1 && Proxy(agent.ProxyTemporary).Count == 1);
         var (permanent, temporary) = (Proxy(agent.ProxyPermanent)[0], Proxy(agent.ProxyTemporary)[0]);
         System.Diagnostics.Process.GetProcessById(temporary).Kill();
-        await Until(() => Proxy(agent.ProxyTemporary) is [var restarted] && restarted != temporary, 20);
-        await Until(() => Proxy(agent.ProxyPermanent) is [var restarted] && restarted != permanent);
+        await AgentFixture.Until(() => Proxy(agent.ProxyTemporary) is [var restarted] && restarted != temporary, 20);
+        await AgentFixture.Until(() => Proxy(agent.ProxyPermanent) is [var restarted] && restarted != permanent);
     }
 }

@@ -25,11 +25,11 @@ public class ProcessTests(AgentFixture agent) : IDisposable
         AgentFixture.MakeExecutable(Path.Combine(agent.Root, "appdata\\bHapticsPlayer", "BhapticsPlayer.exe"));
         var started = await agent.Client.GetFromJsonAsync<StartProcessResult>("Bhapticsplayer/Start");
         Assert.True(Alive(started!.ProcessDescriptor.PID));
-        await EchoTests.Until(() => EchoTests.AgentInfo(agent).Result.BhapticsPlayerProcess?.PID == started.ProcessDescriptor.PID);
+        await AgentFixture.Until(() => agent.AgentInfo().Result.BhapticsPlayerProcess?.PID == started.ProcessDescriptor.PID);
 
         await agent.Client.GetAsync("Bhapticsplayer/Stop");
-        await EchoTests.Until(() => !Alive(started.ProcessDescriptor.PID));
-        await EchoTests.Until(() => EchoTests.AgentInfo(agent).Result.BhapticsPlayerProcess == null);
+        await AgentFixture.Until(() => !Alive(started.ProcessDescriptor.PID));
+        await AgentFixture.Until(() => agent.AgentInfo().Result.BhapticsPlayerProcess == null);
     }
 
     [Fact]
@@ -42,7 +42,7 @@ public class ProcessTests(AgentFixture agent) : IDisposable
     }
 
     [Fact]
-    public void StartStopAndRestartKeepTheRegistryAndEndChildren()
+    public async Task StartStopAndRestartKeepTheRegistryAndEndChildren()
     {
         var pd = Descriptor("worker");
         var child = AgentFixture.MakeExecutable(Path.Combine(agent.Root, "bin", "child"));
@@ -57,15 +57,16 @@ public class ProcessTests(AgentFixture agent) : IDisposable
         Assert.Contains("\"worker\"", File.ReadAllText(Path.Combine(agent.Root, "config", "LastProcessResultworker.json")));
 
         var (guid, pid) = (pd.GUID, pd.PID);
-        EchoTests.Until(() => AgentFixture.Pids(child).Count == 1).Wait();
+        await AgentFixture.Until(() => AgentFixture.Pids(child).Count == 1);
         var restarted = Processes.RestartProcess(pd);
         Assert.Equal(guid, restarted.ProcessDescriptor.GUID);
         Assert.NotEqual(pid, restarted.ProcessDescriptor.PID);
-        EchoTests.Until(() => !Alive(pid)).Wait();
+        await AgentFixture.Until(() => !Alive(pid));
 
-        var childPid = EchoTests.Until(() => AgentFixture.Pids(child).Count == 1).ContinueWith(_ => AgentFixture.Pids(child)[0]).Result;
+        await AgentFixture.Until(() => AgentFixture.Pids(child).Count == 1);
+        var childPid = AgentFixture.Pids(child)[0];
         Processes.StopProcess(pd);
-        EchoTests.Until(() => !Alive(pd.PID) && !Alive(childPid)).Wait();
+        await AgentFixture.Until(() => !Alive(pd.PID) && !Alive(childPid));
         Assert.False(Processes.Processes.ContainsKey(guid));
     }
 
@@ -76,11 +77,11 @@ public class ProcessTests(AgentFixture agent) : IDisposable
         var second = Processes.StartProcess(Descriptor("session", true));
         Assert.Equal(StartProcessError.UnhandledError, second.Error);
         Assert.Same(first, second.ProcessDescriptor);
-        Assert.Contains(first.GUID, (await EchoTests.AgentInfo(agent)).GameProcesses.Select(p => p.GUID));
+        Assert.Contains(first.GUID, (await agent.AgentInfo()).GameProcesses.Select(p => p.GUID));
 
         await Task.Delay(1500);
         Process.GetProcessById(first.PID).Kill();
-        await EchoTests.Until(() => !Processes.ByGUID(first.GUID).IsRun);
+        await AgentFixture.Until(() => !Processes.ByGUID(first.GUID).IsRun);
 
         var third = Processes.StartProcess(Descriptor("session", true));
         Assert.Equal(StartProcessError.None, third.Error);

@@ -39,17 +39,10 @@ public class SteamVRTests
     private static async Task<float[]> Pose(HttpResponseMessage response) =>
         (await response.Content.ReadFromJsonAsync<JsonElement>()).EnumerateObject().Select(p => p.Value.GetSingle()).ToArray();
 
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 50 && !condition(); i++)
-            await Task.Delay(100);
-        Assert.True(condition());
-    }
-
     private async Task StartSteamVR()
     {
         await agent.Client.GetAsync("SteamVR/Start");
-        await Until(() => agent.Service<SteamVRProcessInfo>().Watcher.Model.ProcessId != null);
+        await AgentFixture.Until(() => agent.Service<SteamVRProcessInfo>().Watcher.Model.ProcessId != null);
     }
 
     private int SteamVRPid() => agent.Service<ProcessesService>().ByName(SteamVRService.SteamVRProcessName).PID;
@@ -62,7 +55,7 @@ public class SteamVRTests
         var info = await (await c.PostAsJsonAsync("Echo/Agentinfo", new { })).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(SteamVRPid(), info.GetProperty("openVrInfo").GetProperty("steamVrProcess").GetProperty("pid").GetInt32());
         await c.GetAsync("SteamVR/Stop");
-        await Until(() => AgentFixture.Pids(monitor).Count == 0);
+        await AgentFixture.Until(() => AgentFixture.Pids(monitor).Count == 0);
 
         float[] rotated = [1, 0, 0, 5, 0, 0, -1, 6, 0, 1, 0, 7];
         Assert.Equal(rotated, await Pose(await c.PostAsJsonAsync("SteamVR/Zeropose/T", zeroPose)));
@@ -104,10 +97,10 @@ public class SteamVRTests
         var pid = SteamVRPid();
         await agent.Client.PostAsJsonAsync("SteamVR/Multiverse", multiverse);
         Assert.NotEqual(pid, SteamVRPid());
-        await Until(() => AgentFixture.Pids(monitor).SequenceEqual([SteamVRPid()]));
+        await AgentFixture.Until(() => AgentFixture.Pids(monitor).SequenceEqual([SteamVRPid()]));
 
         await agent.Client.GetAsync("SteamVR/Stop");
-        await Until(() => AgentFixture.Pids(monitor).Count == 0);
+        await AgentFixture.Until(() => AgentFixture.Pids(monitor).Count == 0);
         await agent.Client.PostAsJsonAsync("SteamVR/Multiverse", multiverse);
         Assert.Empty(AgentFixture.Pids(monitor));
     }
