@@ -42,10 +42,13 @@ public class SteamVRTests
     private async Task StartSteamVR()
     {
         await agent.Client.GetAsync("SteamVR/Start");
-        await AgentFixture.Until(() => agent.Service<SteamVRProcessInfo>().Watcher.Model.ProcessId != null);
+        await AgentFixture.Until(Watched);
     }
 
     private int SteamVRPid() => agent.Service<ProcessesService>().ByName(SteamVRService.SteamVRProcessName).PID;
+
+    /// <summary>SteamVR/Stop acts only on what the watcher sees, so a test waits for it to see the tracked SteamVR.</summary>
+    private bool Watched() => agent.Service<SteamVRProcessInfo>().Watcher.Model.ProcessId == SteamVRPid();
 
     [Fact]
     public async Task SteamVRJobsOverHttp()
@@ -97,7 +100,7 @@ public class SteamVRTests
         var pid = SteamVRPid();
         await agent.Client.PostAsJsonAsync("SteamVR/Multiverse", multiverse);
         Assert.NotEqual(pid, SteamVRPid());
-        await AgentFixture.Until(() => AgentFixture.Pids(monitor).SequenceEqual([SteamVRPid()]));
+        await AgentFixture.Until(() => AgentFixture.Pids(monitor).SequenceEqual([SteamVRPid()]) && Watched());
 
         await agent.Client.GetAsync("SteamVR/Stop");
         await AgentFixture.Until(() => AgentFixture.Pids(monitor).Count == 0);
