@@ -59,4 +59,12 @@ public class AudioTests(AgentFixture agent)
         Assert.True(await Update("Updateaudiodevie", device));
         Assert.True((await Media()).PlaybackDevices.Single(d => d.Id == device.Id).IsMuted);
     }
+
+    [Fact]
+    public async Task PlayAndStopAnswer()
+    {
+        // Playing needs Windows' winmm: here Play logs the error and Stop has nothing to stop.
+        Assert.True((await agent.Client.GetAsync("Audio/Play")).IsSuccessStatusCode);
+        Assert.True((await agent.Client.GetAsync("Audio/Stop")).IsSuccessStatusCode);
+    }
 }

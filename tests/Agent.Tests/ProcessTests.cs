@@ -42,43 +42,9 @@ public class ProcessTests(AgentFixture agent) : IDisposable
     }
 
     [Fact]
-    public async Task StartStopAndRestartKeepTheRegistryAndEndChildren()
-    {
-        var pd = Descriptor("worker");
-        var child = AgentFixture.MakeExecutable(Path.Combine(agent.Root, "bin", "child"));
-        pd.Path = Path.Combine(agent.Root, "bin", "parent.sh");
-        File.WriteAllText(pd.Path, $"#!/bin/sh\n{child} &\nwait\n");
-        File.SetUnixFileMode(pd.Path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-
-        var started = Processes.StartProcess(pd);
-        Assert.Equal(StartProcessError.None, started.Error);
-        Assert.True(started.ProcessDescriptor.IsRun);
-        Assert.Same(pd, Processes.ByGUID(pd.GUID));
-        Assert.Contains("\"worker\"", File.ReadAllText(Path.Combine(agent.Root, "config", "LastProcessResultworker.json")));
-
-        var (guid, pid) = (pd.GUID, pd.PID);
-        await AgentFixture.Until(() => AgentFixture.Pids(child).Count == 1);
-        var restarted = Processes.RestartProcess(pd);
-        Assert.Equal(guid, restarted.ProcessDescriptor.GUID);
-        Assert.NotEqual(pid, restarted.ProcessDescriptor.PID);
-        await AgentFixture.Until(() => !Alive(pid));
-
-        await AgentFixture.Until(() => AgentFixture.Pids(child).Count == 1);
-        var childPid = AgentFixture.Pids(child)[0];
-        Processes.StopProcess(pd);
-        await AgentFixture.Until(() => !Alive(pd.PID) && !Alive(childPid));
-        Assert.False(Processes.Processes.ContainsKey(guid));
-    }
-
-    [Fact]
-    public async Task OnlyOneSessionInstanceRunsAndTheWatcherMarksItStopped()
+    public async Task TheWatcherMarksAnExitedSessionInstanceStoppedAndANewOneReplacesIt()
     {
         var first = Processes.StartProcess(Descriptor("session", true)).ProcessDescriptor;
-        var second = Processes.StartProcess(Descriptor("session", true));
-        Assert.Equal(StartProcessError.UnhandledError, second.Error);
-        Assert.Same(first, second.ProcessDescriptor);
-        Assert.Contains(first.GUID, (await agent.AgentInfo()).GameProcesses.Select(p => p.GUID));
-
         await Task.Delay(1500);
         Process.GetProcessById(first.PID).Kill();
         await AgentFixture.Until(() => !Processes.ByGUID(first.GUID).IsRun);

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using System.Net.Http.Json;
 using Agent.Models;
 using Agent.Modules.Settings;
@@ -70,5 +71,13 @@ public class ProcessesTests(AgentFixture agent)
         Assert.Equal("", (await Get("Processes/Kill/pkill5")).ErrorText);
         Assert.True(p.WaitForExit(5000));
         Assert.Equal("process pkill5 not found", (await Get("Processes/Kill/pkill5")).ErrorText);
+    }
+
+    [Fact]
+    public async Task VirtualDesktopRoutesReachTheStreamer()
+    {
+        // The streamer's install path comes from Windows' registry: here a start answers an error.
+        Assert.Equal(HttpStatusCode.InternalServerError, (await agent.Client.GetAsync("Virtualdesktop/Start")).StatusCode);
+        Assert.True((await agent.Client.GetAsync("Virtualdesktop/Stop")).IsSuccessStatusCode);
     }
 }
