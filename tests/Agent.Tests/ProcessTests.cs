@@ -44,10 +44,11 @@ public class ProcessTests(AgentFixture agent) : IDisposable
     [Fact]
     public async Task TheWatcherMarksAnExitedSessionInstanceStoppedAndANewOneReplacesIt()
     {
-        var first = Processes.StartProcess(Descriptor("session", true)).ProcessDescriptor;
+        var started = await agent.Client.PostAsJsonAsync("Processes/Start", Descriptor("session", true));
+        var first = (await started.Content.ReadFromJsonAsync<StartProcessResult>())!.ProcessDescriptor;
         await Task.Delay(1500);
         Process.GetProcessById(first.PID).Kill();
-        await AgentFixture.Until(() => !Processes.ByGUID(first.GUID).IsRun);
+        await AgentFixture.Until(() => agent.AgentInfo().Result.GameProcesses.Single(p => p.GUID == first.GUID).IsRun == false);
 
         var third = Processes.StartProcess(Descriptor("session", true));
         Assert.Equal(StartProcessError.None, third.Error);

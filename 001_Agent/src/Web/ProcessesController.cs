@@ -20,7 +20,7 @@ public class ProcessesController : ControllerBase
     [Route("Start")]
     public StartProcessResult StartProcess(ProcessDescriptor processDescriptor)
     {
-        return _processesService.StartProcess(processDescriptor, false);
+        return _processesService.StartProcess(processDescriptor);
     }
 
     [HttpGet]
