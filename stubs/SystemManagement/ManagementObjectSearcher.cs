@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 
 namespace System.Management;
 
-public class ManagementObjectSearcher
+public class ManagementObjectSearcher : IDisposable
 {
     private readonly int _parentId;
 
@@ -14,7 +14,7 @@ public class ManagementObjectSearcher
         _parentId = int.Parse(Regex.Match(query, @"ParentProcessID\s*=\s*(\d+)", RegexOptions.IgnoreCase).Groups[1].Value);
     }
 
-    public IEnumerable Get()
+    public ManagementObjectCollection Get()
     {
         var children = new List<ManagementObject>();
         foreach (var dir in Directory.EnumerateDirectories("/proc"))
@@ -33,7 +33,24 @@ public class ManagementObjectSearcher
             }
         }
 
-        return children;
+        return new ManagementObjectCollection(children);
+    }
+
+    public void Dispose()
+    {
+    }
+}
+
+public class ManagementObjectCollection : IEnumerable, IDisposable
+{
+    private readonly List<ManagementObject> _objects;
+
+    internal ManagementObjectCollection(List<ManagementObject> objects) => _objects = objects;
+
+    public IEnumerator GetEnumerator() => _objects.GetEnumerator();
+
+    public void Dispose()
+    {
     }
 }
 

@@ -53,7 +53,11 @@ public class ProcessTests(AgentFixture agent) : IDisposable
         var third = Processes.StartProcess(Descriptor("session", true));
         Assert.Equal(StartProcessError.None, third.Error);
         Assert.False(Processes.Processes.ContainsKey(first.GUID));
+        await Task.Delay(1500);
         Processes.StopProcess(third.ProcessDescriptor);
+        // The first one's watcher went with it: it does not add the first back when this one ends.
+        await Task.Delay(1500);
+        Assert.False(Processes.Processes.ContainsKey(first.GUID));
     }
 
     [Fact]

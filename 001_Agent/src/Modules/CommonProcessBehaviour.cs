@@ -108,6 +108,14 @@ internal class CommonProcessBehaviour : IProcessBehaviour
 
             if (previousProcessVersion != null)
                 _registry.Remove(previousProcessVersion);
+            // Watchers of earlier descriptors of this name go too, so none of them later marks a
+            // stale descriptor stopped and adds it back to the registry.
+            foreach (var stale in _processWatchers.Keys.Where(p => p.Name == pd.Name).ToList())
+            {
+                _processWatchers[stale].OnProcessStopped -= OnProcessStopped;
+                _processWatchers[stale].Dispose();
+                _processWatchers.Remove(stale);
+            }
 
             log.Information($"Try add process {pd.AppName} {pd.Path} to registry");
             _registry.Add(pd);
@@ -194,14 +202,25 @@ internal class CommonProcessBehaviour : IProcessBehaviour
 
     private static IList<Process> GetChildProcesses(Process process)
     {
-        // The process list is read through WMI by parent process id. GetProcessById throws if a
-        // child exits between the query and the lookup.
-        return new ManagementObjectSearcher(
-                $"Select * From Win32_Process Where ParentProcessID={process.Id}")
-            .Get()
+        // The process list is read through WMI by parent process id. A child that exits between
+        // the query and the lookup is left out.
+        using var searcher = new ManagementObjectSearcher(
+                $"Select * From Win32_Process Where ParentProcessID={process.Id}");
+        using var children = searcher.Get();
+        return children
             .Cast<ManagementObject>()
             .Select(mo =>
-                Process.GetProcessById(Convert.ToInt32(mo["ProcessID"])))
+            {
+                try
+                {
+                    return Process.GetProcessById(Convert.ToInt32(mo["ProcessID"]));
+                }
+                catch (ArgumentException)
+                {
+                    return null;
+                }
+            })
+            .OfType<Process>()
             .ToList();
     }
 
