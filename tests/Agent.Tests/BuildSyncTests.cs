@@ -28,11 +28,17 @@ public class BuildSyncTests(AgentFixture agent)
     [Fact]
     public async Task DownloadbuildInstallsTheBuild()
     {
-        Assert.Equal("Done", await Get($"Echo/Downloadbuild/sync/b1/{ServeZip("sync").ToLower()}/127.0.0.1"));
+        var hash = ServeZip("sync");
+        Assert.Equal("Done", await Get($"Echo/Downloadbuild/sync/b1/{hash.ToLower()}/127.0.0.1"));
         Assert.True(File.Exists(Path.Combine(agent.Root, "builds", "sync", "b1", "game.exe")));
         var info = await agent.Client.PostAsJsonAsync("Echo/Agentinfo", new { });
         Assert.Contains("\"sync\":[\"b1\"]", await info.Content.ReadAsStringAsync());
         Assert.Empty(Down);
+
+        // Synced again over the files already there, the build is the served one.
+        File.WriteAllText(Path.Combine(agent.Root, "builds", "sync", "b1", "game.exe"), "old");
+        Assert.Equal("Done", await Get($"Echo/Downloadbuild/sync/b1/{hash}/127.0.0.1"));
+        Assert.Equal("sync", File.ReadAllText(Path.Combine(agent.Root, "builds", "sync", "b1", "game.exe")));
     }
 
     [Fact]

@@ -66,11 +66,10 @@ public class BuildSyncService
 
         try
         {
-            if (_isLoading)
+            if (Interlocked.Exchange(ref _isLoading, true))
                 return "Busy";
 
             _lastFilename = filename;
-            _isLoading = true;
             _source = new CancellationTokenSource();
             _token = _source.Token;
 
@@ -180,7 +179,7 @@ public class BuildSyncService
                 Directory.CreateDirectory(extractPath);
             }
 
-            ZipFile.ExtractToDirectory(@pathFileName, @extractPath);
+            ZipFile.ExtractToDirectory(@pathFileName, @extractPath, overwriteFiles: true);
             log.Information(_lastFilename + " unzipping");
             log.Information($"UnZipped {filename}");
             Clear();
@@ -188,6 +187,7 @@ public class BuildSyncService
         catch (Exception e)
         {
             log.Error(e, "Error Unzipping file");
+            throw;
         }
     }
 
