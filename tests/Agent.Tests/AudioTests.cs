@@ -38,7 +38,7 @@ public class AudioTests(AgentFixture agent)
     }
 
     [Fact]
-    public async Task UpdateAnswersTrueOnlyForMuteAndDefaultChangedTogether()
+    public async Task UpdateAnswersFalseForAnUnknownDeviceOrWhileAnotherUpdateRuns()
     {
         var media = await Media();
         var device = media.PlaybackDevices.First(d => !d.IsDefaultDevice);
@@ -46,7 +46,7 @@ public class AudioTests(AgentFixture agent)
         Assert.False(await Update("Updateaudiodevie", new AudioDeviceInfo { Id = Guid.NewGuid(), IsDefaultDevice = true }));
 
         device.Volume = 17;
-        Assert.False(await Update("Updateaudiodevie", device));
+        Assert.True(await Update("Updateaudiodevie", device));
         Assert.Equal(17, (await Media()).PlaybackDevices.Single(d => d.Id == device.Id).Volume);
 
         device.IsMuted = !device.IsMuted;

@@ -202,10 +202,10 @@ public class AudioService
                 // The null check comes after the flag is set, so finally still clears the flag and
                 // refreshes the snapshot.
                 if (adi == null) return false;
-                bool muted = false;
-                bool setDevice = false;
+                bool muted = true;
+                bool setDevice = true;
 
-                var device = _controller.GetDevice(adi.Id);
+                var device = _controller?.GetDevice(adi.Id);
 
                 if (device == null) return false;
 
@@ -216,7 +216,7 @@ public class AudioService
 
                 if (device.IsMuted != adi.IsMuted)
                 {
-                    muted = device.MuteAsync(adi.IsMuted).Result;
+                    muted = device.MuteAsync(adi.IsMuted).Result == adi.IsMuted;
                 }
 
                 if (adi.IsDefaultDevice && device.IsDefaultDevice == false && isPlayback == true)
@@ -227,8 +227,7 @@ public class AudioService
                     setDevice = this.SetDevice(device, adi, false);
                 }
 
-                // This is true only when both a mute change and a default-device change happened
-                // and succeeded. A volume-only change returns false.
+                // This is true unless a mute or default-device change that was asked for failed.
                 return muted && setDevice;
             }
             finally
