@@ -156,7 +156,7 @@ public class DefaultController : ControllerBase
 
         var emptyResult = new Dictionary<string, List<string>>();
 
-        if (Directory.GetDirectories(rootFolder).Length == 0)
+        if (!Directory.Exists(rootFolder) || Directory.GetDirectories(rootFolder).Length == 0)
         {
             return emptyResult;
         }

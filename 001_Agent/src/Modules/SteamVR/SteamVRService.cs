@@ -249,7 +249,7 @@ public class SteamVRService
 					return null;
 
 				// Only the pose of a generic tracker is rotated before it is applied.
-				if (tracker.Type == ETrackedDeviceClass.GenericTracker)
+				if (tracker?.Type == ETrackedDeviceClass.GenericTracker)
 				{
 					zeroPose = HmdMatrix34Helper.RotateZeroPose(zeroPose.Value);
 				}

@@ -60,7 +60,7 @@ public class VNCStreamer
     
     public int CreateProgramInstance(int port)
     {
-        var proc = new Process
+        using var proc = new Process
         {
             StartInfo = { FileName = _websockifyPath, Arguments = $"{port} 127.0.0.1:{_vncPort}"}
         };
