@@ -71,9 +71,10 @@ namespace Core.Logger
                 if (!IsContains<T>())
                     return;
 
-                // Removes every entry that is T or derives from T. Removed providers are not
-                // disposed here.
+                // Removes every entry that is T or derives from T, and disposes it.
+                var removed = Providers.FindAll(r => r is T);
                 Providers.RemoveAll(r => r is T);
+                removed.ForEach(r => r.Dispose());
             }
         }
 
