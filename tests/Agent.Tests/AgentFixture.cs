@@ -30,7 +30,7 @@ public class AgentFixture : IDisposable
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "appdata")).FullName);
         Directory.CreateDirectory(Path.Combine(Root, "config"));
-        var settings = JObject.Parse(File.ReadAllText(Path.Combine(SourceRoot, "001_Agent", "Config", "AgentSettings.json")));
+        var settings = JObject.Parse(File.ReadAllText(Path.Combine(SourceRoot, "Agent", "Config", "AgentSettings.json")));
         settings["AmsCallbackUrl"] = $"http://127.0.0.1:{ServerPort}/ams";
         settings["ServicePort"] = ServerPort;
         settings["BuildsPath"] = Path.Combine(Root, "builds");
