@@ -43,16 +43,16 @@ namespace Core.Logger
                 if (IsContains<T>())
                     return;
 
-                var provide = new T();
+                var provider = new T();
 
                 // Init runs while the lock is held, so a slow Init blocks every logging call. If
                 // Init throws, the provider is never added and a later call can try again. A null
                 // configuration is passed through as is.
-                provide.Init(configuration);
+                provider.Init(configuration);
 
                 // At most one instance per type T is kept, and the match uses "is", so a subclass
                 // of T already present also counts as T.
-                Providers.Add(provide);
+                Providers.Add(provider);
             }
         }
 
