@@ -61,15 +61,14 @@ public class AlvrController : ControllerBase
         sw.Stop();
         ProcessDescriptor descriptor = null;
         if (_steamVRProcessInfo.Watcher.Model.ProcessId != null
-            && _processesService.Processes.Values.Any(p => p.Name == "SteamVR"))
+            && _processesService.Processes.Values.Any(p => p.Name == SteamVRService.SteamVRProcessName))
         {
-            descriptor = _processesService.ByName("SteamVR");
+            descriptor = _processesService.ByName(SteamVRService.SteamVRProcessName);
         }
 
-        result = sw.ElapsedMilliseconds >= startTimeout
+        return sw.ElapsedMilliseconds >= startTimeout
             ? new StartProcessResult { Error = StartProcessError.StartTimeoutExpired, ErrorText = "Start steamvr timeout", ProcessDescriptor = null }
             : descriptor is null ? new StartProcessResult { Error = StartProcessError.ProcessNotFound, ErrorText = "Process not found", ProcessDescriptor = null } : new StartProcessResult { Error = StartProcessError.None, ErrorText = null, ProcessDescriptor = descriptor };
-        return result;
     }
 
     [HttpGet]

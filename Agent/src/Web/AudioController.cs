@@ -30,7 +30,7 @@ public class AudioController : ControllerBase
     }
     [HttpPost]
     [Route("Updateaudiodevie")]
-    public async Task<bool> UpdateAudioDevie(AudioDeviceInfo device)
+    public async Task<bool> UpdateAudioDevice(AudioDeviceInfo device)
     {
         if (device == null)
         {

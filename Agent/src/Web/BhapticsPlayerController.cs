@@ -14,7 +14,6 @@ public class BhapticsPlayerController : ControllerBase
 {
     private readonly ProcessesService _processesService;
     private readonly ILogger log = Log.ForContext(typeof(BhapticsPlayerController));
-    private static readonly string TaskKillPath = Path.Combine(System.Environment.SystemDirectory, "taskkill.exe");
 
     public BhapticsPlayerController(ProcessesService processesService)
     {
@@ -53,7 +52,7 @@ public class BhapticsPlayerController : ControllerBase
             }
             else
             {
-                _processesService.KillProcessById((int)BhapticsPlayerProcessInfo.Instance.Model.ProcessId.Value);
+                _processesService.KillProcessById(BhapticsPlayerProcessInfo.Instance.Model.ProcessId.Value);
                 return null;
             }
         }

@@ -40,7 +40,7 @@ public class DefaultController : ControllerBase
 
     [HttpGet]
     [Route("Hello")]
-    public string Data()
+    public string Hello()
     {
         return "hello, world";
     }
