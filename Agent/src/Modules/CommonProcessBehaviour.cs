@@ -44,7 +44,7 @@ internal class CommonProcessBehaviour : IProcessBehaviour
     {
         var result = this.Stop(pd);
         if (result.Error == StartProcessError.None && string.IsNullOrEmpty(result.ErrorText))
-            return this.Start(result?.ProcessDescriptor);
+            return this.Start(result.ProcessDescriptor);
         return result;
     }
 
@@ -72,12 +72,11 @@ internal class CommonProcessBehaviour : IProcessBehaviour
         try
         {
             log.Information($"Prepare to start process {pd.AppName} {pd.Path}");
-            var processInfo = new Process();
-            var useShellExecute = _settingsService.Settings.Item().UseShellExecute;
-            processInfo.StartInfo.UseShellExecute = useShellExecute;
-            processInfo.StartInfo.WorkingDirectory = Path.GetDirectoryName(pd.Path);
-            processInfo.StartInfo.FileName = pd.Path;
-            processInfo.StartInfo.Arguments = pd.Args;
+            var process = new Process();
+            process.StartInfo.UseShellExecute = _settingsService.Settings.Item().UseShellExecute;
+            process.StartInfo.WorkingDirectory = Path.GetDirectoryName(pd.Path);
+            process.StartInfo.FileName = pd.Path;
+            process.StartInfo.Arguments = pd.Args;
             log.Information($"Starting process {pd.AppName} {pd.Path}");
             // A locked file is only logged. The start is still attempted.
             if (this.IsFileLocked(pd.Path))
@@ -85,11 +84,11 @@ internal class CommonProcessBehaviour : IProcessBehaviour
                 this.log.Error("FILE IS LOCKED");
             }
 
-            processInfo.Start();
-            log.Information($"Process {pd.AppName} {pd.Path} started with {processInfo.Id} PID");
+            process.Start();
+            log.Information($"Process {pd.AppName} {pd.Path} started with {process.Id} PID");
 
-            pd.PID = processInfo.Id;
-            pd.IsRun = IsRunning(processInfo.Id);
+            pd.PID = process.Id;
+            pd.IsRun = IsRunning(process.Id);
             // An existing GUID is kept, so a restart keeps the same registry key.
             if (pd.GUID.Equals(Guid.Empty))
                 pd.GUID = Guid.NewGuid();
@@ -101,7 +100,7 @@ internal class CommonProcessBehaviour : IProcessBehaviour
                 // duplicate name.
                 previousProcessVersion = _registry.ByName(pd.Name);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // Ignore key not found exception
             }
@@ -272,13 +271,13 @@ internal class CommonProcessBehaviour : IProcessBehaviour
 
     private void OnProcessStopped(object sender, EventArgs e)
     {
-        if (sender is AppProcessWatcher appProcessInfo)
+        if (sender is AppProcessWatcher watcher)
         {
-            if (appProcessInfo.Model?.ExePath != null)
+            if (watcher.Model?.ExePath != null)
             {
                 // The descriptor is found by a reverse lookup from the watcher. Watchers already
                 // removed by Stop are not found, so nothing happens.
-                var pd = _processWatchers.FirstOrDefault(pair => pair.Value == appProcessInfo).Key;
+                var pd = _processWatchers.FirstOrDefault(pair => pair.Value == watcher).Key;
                 if (pd != null)
                 {
                     try
@@ -286,7 +285,7 @@ internal class CommonProcessBehaviour : IProcessBehaviour
                         pd.IsRun = false;
                         _registry.Update(pd);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                     }
                 }

@@ -20,7 +20,7 @@ public class ProcessRegistry
         new Dictionary<string, ProcessDescriptor>();
 
     private readonly SettingsService _settingsService;
-    private readonly object _registry = new ();
+    private readonly object _lock = new ();
 
     private readonly ILogger log = Log.ForContext(typeof(ProcessRegistry));
 
@@ -42,7 +42,7 @@ public class ProcessRegistry
 
     public void Add(ProcessDescriptor pd)
     {
-        lock (_registry)
+        lock (_lock)
         {
             this.Processes.Add(pd.GUID, pd);
             this._processesByName.Add(pd.Name,pd);
@@ -51,7 +51,7 @@ public class ProcessRegistry
 
     public void Remove(ProcessDescriptor pd)
     {
-        lock (_registry)
+        lock (_lock)
         {
             this.Processes.Remove(pd.GUID);
             this._processesByName.Remove(pd.Name);
@@ -60,7 +60,7 @@ public class ProcessRegistry
 
     public void Update(ProcessDescriptor pd)
     {
-        lock (_registry)
+        lock (_lock)
         {
             // Update adds or overwrites entries, unlike Add, which throws on an existing key.
             this._processesByName[pd.Name] = pd;

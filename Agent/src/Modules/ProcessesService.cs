@@ -33,9 +33,9 @@ public class ProcessesService
         return _behaviors.GetValueOrDefault(pd.Name, _defaultBehaviour);
     }
 
-    public ProcessDescriptor ByName(string Name)
+    public ProcessDescriptor ByName(string name)
     {
-        return _registry.ByName(Name);
+        return _registry.ByName(name);
     }
 
     public ProcessDescriptor ByGUID(Guid guid)
@@ -64,7 +64,6 @@ public class ProcessesService
     public StartProcessResult StartProcess(ProcessDescriptor pd, bool startWatcher = true)
     {
         log.Information($"Prepare to start new process {pd.AppName} {pd.Path}");
-        StartProcessResult startResult;
         // Only one session instance per name may be running. Dead entries with that name are
         // removed from the registry before the start.
         if (pd.IsSessionInstance)
@@ -90,9 +89,9 @@ public class ProcessesService
             
         }
         
-        log.Information($"Get process behaviour and start");
-        startResult = GetProcessBehaviour(pd).Start(pd, startWatcher);
-        log.Information($"Behaviour started");
+        log.Information("Get process behaviour and start");
+        var startResult = GetProcessBehaviour(pd).Start(pd, startWatcher);
+        log.Information("Behaviour started");
        
         // The result is written to disk even when the start failed. The registry reads these files
         // back after an agent restart.
@@ -247,7 +246,7 @@ public class ProcessesService
                         WindowStyle = ProcessWindowStyle.Hidden,
                     });
                 }
-                catch (System.Exception e)
+                catch (Exception e)
                 {
                     log.Error(wex.Message);
                     log.Error(e.Message);

@@ -51,18 +51,13 @@ public class BuildSyncService
 
     public async Task<string> Download(string ip, string url, string filename, int port, string gameType, string hash)
     {
-        var address = string.Format($"http://{ip}:{port}/{url}/{filename}");
+        var address = $"http://{ip}:{port}/{url}/{filename}";
         if (!Directory.Exists(_downPath))
         {
             Directory.CreateDirectory(_downPath);
         }
 
         var pathToDown = Path.Combine(_downPath, filename);
-
-        if (!Directory.Exists(_downPath))
-        {
-            Directory.CreateDirectory(_downPath);
-        }
 
         try
         {
@@ -132,11 +127,11 @@ public class BuildSyncService
         {
             using (var stream = File.OpenRead(path))
             {
-                var _hash = BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "");
-                log.Information("hash " + _hash);
-                if (!string.Equals(_hash, hash, StringComparison.OrdinalIgnoreCase))
+                var fileHash = BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "");
+                log.Information("hash " + fileHash);
+                if (!string.Equals(fileHash, hash, StringComparison.OrdinalIgnoreCase))
                 {
-                    log.Information($" this hash ({_hash}) not equal server hash ({hash})");
+                    log.Information($" this hash ({fileHash}) not equal server hash ({hash})");
                     return false;
                 }
             }
@@ -179,7 +174,7 @@ public class BuildSyncService
                 Directory.CreateDirectory(extractPath);
             }
 
-            ZipFile.ExtractToDirectory(@pathFileName, @extractPath, overwriteFiles: true);
+            ZipFile.ExtractToDirectory(pathFileName, extractPath, overwriteFiles: true);
             log.Information(_lastFilename + " unzipping");
             log.Information($"UnZipped {filename}");
             Clear();
@@ -197,7 +192,7 @@ public class BuildSyncService
         foreach (var file in folder.GetFiles())
         {
             file.Delete();
-            log.Information($"Deleted" + file.Name);
+            log.Information("Deleted" + file.Name);
         }
 
         foreach (var subDirectory in folder.GetDirectories())
@@ -214,7 +209,7 @@ public class BuildSyncService
 
     public async Task DownloadTrackingIni(string ip, string port, string path, string build)
     {
-        string url = string.Format($"http://{ip}:{port}/downloadtrackingini/{path}/Tracking.ini");
+        string url = $"http://{ip}:{port}/downloadtrackingini/{path}/Tracking.ini";
         var pathToIni = _softwareInfoService.PathToTrackingIni(path, build);
         await DownloadFile(url, pathToIni, "Tracking.ini");
     }

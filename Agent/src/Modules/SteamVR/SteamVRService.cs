@@ -78,7 +78,7 @@ public class SteamVRService
 			else
 			{
 				// Used when the watcher sees SteamVR but ProcessesService does not track it.
-				KillProcessById((int)_steamVRProcessInfo.Watcher.Model.ProcessId.Value);
+				KillProcessById(_steamVRProcessInfo.Watcher.Model.ProcessId.Value);
 			}
 
 			if(_agentInfoService.CurrentOpenVrInfo is not null)
@@ -124,20 +124,16 @@ public class SteamVRService
 		{	
 			try
 			{
-				Process process = Process.GetProcessById(processId);
-				process.Kill();
+				Process.GetProcessById(processId).Kill();
 			}
 			catch (Exception ex)
 			{
 				try
 				{
-					var args = $"/F /pid {processId} /T";
-					var p = new System.Diagnostics.Process();
-					p.StartInfo = new ProcessStartInfo(TaskKillPath, args)
+					Process.Start(new ProcessStartInfo(TaskKillPath, $"/F /pid {processId} /T")
 					{
 						WindowStyle = ProcessWindowStyle.Hidden
-					};
-					p.Start();
+					});
 				}
 				catch (Exception e)
 				{
@@ -238,8 +234,7 @@ public class SteamVRService
 			{
 				_multiverseLocked = true;
 
-				TrackedDevice tracker;
-				tracker = _openVrApi.TrackedDevices.FirstOrDefault(d => d.SerialNumber == deviceSn);
+				TrackedDevice tracker = _openVrApi.TrackedDevices.FirstOrDefault(d => d.SerialNumber == deviceSn);
 
 				HmdMatrix34_t? zeroPose = _openVrApi.GetDevicePose(deviceSn);
 				// The lighthouse database is made writable here. The finally block sets it
@@ -454,8 +449,7 @@ public class SteamVRService
 		{
 			var lighthouseToolPath = OpenVrPathHelper.GetLighthouseToolPath();
 			// Exceptions from the lighthouse tool are logged and the method returns false.
-			var result = console.ShutdownTracker(serialNumber, lighthouseToolPath).Result;
-			return result;
+			return console.ShutdownTracker(serialNumber, lighthouseToolPath).Result;
 		}
 		catch (Exception ex)
 		{

@@ -17,7 +17,6 @@ public class VNCStreamer
     private readonly SettingsService _settingsService;
     private static Timer _timer;
     private readonly ProcessesService _processesService;
-    private bool _enable;
     
     private string _websockifyPath;
     private int _vncPort;
@@ -73,7 +72,7 @@ public class VNCStreamer
         // The timer is static and shared by all instances. Disposing the previous timer leaves a
         // single 15 s check running after each restart.
         _timer?.Dispose();
-        _timer = new System.Timers.Timer(TIME_BTW_PROC_CHECK);
+        _timer = new Timer(TIME_BTW_PROC_CHECK);
         _timer.Elapsed += OnTimedEvent;
         _timer.AutoReset = true;
         _timer.Enabled = true;

@@ -51,11 +51,9 @@ public  class VirtualDesktopProcessInfo
 	/// </summary>
 	public static string GetVirtualDesktopStreamerInstallLocation()
 	{
-		bool is64BitProcess = Environment.Is64BitProcess;
 		using RegistryKey regKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 		using RegistryKey virtualDesktopKey = regKey.OpenSubKey(@"SOFTWARE\Virtual Desktop, Inc.\Virtual Desktop Streamer");
-		string virtualDesktopPath = virtualDesktopKey?.GetValue("Path")?.ToString();
-		return virtualDesktopPath;
+		return virtualDesktopKey?.GetValue("Path")?.ToString();
 	}
 
 	public StartProcessResult StartVirtualDesktop()
@@ -73,8 +71,7 @@ public  class VirtualDesktopProcessInfo
 			Args = ""
 		};
 
-		var result = _processesService.StartProcess(processDescriptor, startWatcher: false);
-		return result;
+		return _processesService.StartProcess(processDescriptor, startWatcher: false);
 	}
 
 	public StartProcessResult StopVirtualDesktop()
@@ -86,12 +83,11 @@ public  class VirtualDesktopProcessInfo
 			if (_processesService.Processes.Values.Any(pd => pd.Name == VirtualDesktopName))
 			{
 				var process = _processesService.ByName(VirtualDesktopName);
-				StartProcessResult result = _processesService.StopProcess(process);
-				return result;
+				return _processesService.StopProcess(process);
 			}
 			else
 			{
-				_processesService.KillProcessById((int)Instance.Model.ProcessId.Value);
+				_processesService.KillProcessById(Instance.Model.ProcessId.Value);
 			}
 			return null;
 		}
@@ -101,7 +97,6 @@ public  class VirtualDesktopProcessInfo
 	public StartProcessResult RestartVirtualDesktop()
 	{
 		StopVirtualDesktop();
-		var result = StartVirtualDesktop();
-		return result;
+		return StartVirtualDesktop();
 	}
 }
